@@ -59,8 +59,3 @@ internal static class Program
         return a[i + 1];
     }
 }
-
-internal static class SigningKey
-{
-    public const string Xml = "<RSAKeyValue><Modulus>m++s5iL0tgustJDPrSQhpfVaKYdDGytucoSvNVZTLsWPaPHTZCw7as1m1A8/12W0f7ilWVlHV+2RwbkQ/pcAuhUJaw3NINIkyqgm9OG/UbmYqTe/xd4cwuTc8A3gc5y0HVDShrP5Gz/cc+QE4S2ZJfepL8AOeb3UNZiBV6wq6lKLTOcW8SbmwkilObZa2OHeeKX8QeRHnz2dCY9A5iwtuLG7HPVvY82Ou8Ufj7qYFJDafeHhVfJH91YM9qxHHzOds3P6msCBooH81LVzm7uKDuQWat88MEZgRWJ7p1Yv+R5Xj4nD9RRJnvzUgT4Tacl4vth+vX2XIUbdc126BbFgOY6dWs57bXQ2zs30AFT+fUSflQ/PhRm5L8A0U/Kqbk7PMO64DMonzWvNUs6Ew2bFWLZgNqo+NHD8AGJHBu3KEsnsGGi75uqVMYAsEIc6hSY6tw1ZFv+6tMQZSlvwsRcFfxMcXDE2DYj5Yv+kR/VRurosVBZCg+DpyKALiI+UrYaT</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
-}
