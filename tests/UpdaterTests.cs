@@ -36,6 +36,15 @@ public class UpdaterTests : IDisposable
         return new Release { schema = 1, version = "1.0", sequence = 1, executable = "Metin2Release.exe", files = paths.Select(p => new FileRow { path = p, size = 1, sha256 = new string('0', 64) }).ToList() };
     }
 
+    // Installs the release under one sequence, then serves it with data/x.txt changed under another.
+    void InstallThenChange(long installed, long next, string text)
+    {
+        server.Publish(release, installed + ".0", installed);
+        Update();
+        File.WriteAllText(Path.Combine(release, "data", "x.txt"), text);
+        server.Publish(release, next + ".0", next);
+    }
+
     [Theory]
     [InlineData("../x", "Geçersiz dosya yolu.")]
     [InlineData("launcher.json", "Korunan dosya güncellenemez.")]
@@ -59,10 +68,7 @@ public class UpdaterTests : IDisposable
     [Fact]
     public void RefusesRollback()
     {
-        server.Publish(release, "2.0", 2);
-        Update();
-        File.WriteAllText(Path.Combine(release, "data", "x.txt"), "older");
-        server.Publish(release, "1.0", 1);
+        InstallThenChange(2, 1, "older");
         Refused("Eski bir güncelleme sürümü reddedildi.");
     }
 
@@ -81,10 +87,7 @@ public class UpdaterTests : IDisposable
     [Fact]
     public void ObjectNotMatchingItsHashFails()
     {
-        server.Publish(release, "1.0", 1);
-        Update();
-        File.WriteAllText(Path.Combine(release, "data", "x.txt"), "newer");
-        server.Publish(release, "1.1", 2);
+        InstallThenChange(1, 2, "newer");
         server.Files["objects/" + Updater.Hash(Encoding.UTF8.GetBytes("newer"))] = Encoding.UTF8.GetBytes("wrong");
         Refused("İndirilen dosya doğrulanamadı. Yeniden deneyin.");
     }
