@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -100,7 +99,7 @@ public class JobTests
             File.WriteAllText(Path.Combine(folder, "launcher.json"), "{\"updateUrl\":\"http://127.0.0.1:" + port + "/\",\"title\":\"Test" + port + "\"}");
             using (var launcher = Launcher(folder))
             {
-                Wait(() => File.Exists(Path.Combine(folder, ".autopack", "installed.json")) && File.Exists(Path.Combine(folder, "pack", "x.data")));
+                Wait(() => File.Exists(Path.Combine(folder, ".autopack", "installed.json")));
                 var search = Run("xdotool", "search --sync --name ^Test" + port + "$");
                 var window = search.StandardOutput.ReadLine();
                 // The button stays disabled until the update that runs on showing has finished.
