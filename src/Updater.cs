@@ -54,12 +54,12 @@ internal sealed class Updater {
   /// files are removed. The work folders are then cleared whether or not the install was committed.
   /// </summary>
   private void Recover() {
-    var jp=Path.Combine(work,"journal.json"); if(!File.Exists(jp)) return; var j=json.Deserialize<Journal>(File.ReadAllText(jp)); if(j==null||j.files==null) throw new IOException("Güncelleme kurtarma kaydı okunamadı.");
+    var journalPath=Path.Combine(work,"journal.json"); if(!File.Exists(journalPath)) return; var journal=json.Deserialize<Journal>(File.ReadAllText(journalPath)); if(journal==null||journal.files==null) throw new IOException("Güncelleme kurtarma kaydı okunamadı.");
     // Walks the journal in reverse so later changes are undone first. A file that did not exist
     // before is deleted only when no staged copy remains, which means its move into place already
     // happened.
-    if(!j.committed) foreach(var change in Enumerable.Reverse(j.files)) { var target=Safe(change.path); var backup=Path.Combine(work,"backup",change.path.Replace('/',Path.DirectorySeparatorChar)); var staged=Path.Combine(work,"stage",change.path.Replace('/',Path.DirectorySeparatorChar)); if(File.Exists(backup)) { if(File.Exists(target)) File.Delete(target); Directory.CreateDirectory(Path.GetDirectoryName(target)); File.Move(backup,target); } else if(!change.existed&&!File.Exists(staged)&&File.Exists(target)) File.Delete(target); }
-    File.Delete(jp); foreach(var folder in new[]{"backup","stage"}) { var p=Path.Combine(work,folder); NoLinks(p); if(Directory.Exists(p)) Directory.Delete(p,true); }
+    if(!journal.committed) foreach(var change in Enumerable.Reverse(journal.files)) { var target=Safe(change.path); var backup=Path.Combine(work,"backup",change.path.Replace('/',Path.DirectorySeparatorChar)); var staged=Path.Combine(work,"stage",change.path.Replace('/',Path.DirectorySeparatorChar)); if(File.Exists(backup)) { if(File.Exists(target)) File.Delete(target); Directory.CreateDirectory(Path.GetDirectoryName(target)); File.Move(backup,target); } else if(!change.existed&&!File.Exists(staged)&&File.Exists(target)) File.Delete(target); }
+    File.Delete(journalPath); foreach(var folder in new[]{"backup","stage"}) { var p=Path.Combine(work,folder); NoLinks(p); if(Directory.Exists(p)) Directory.Delete(p,true); }
   }
   /// <summary>
   /// Needs an absolute HTTPS base with no credentials, query or fragment. Plain HTTP is allowed
