@@ -24,8 +24,8 @@ internal sealed class Updater {
     root = Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar);
     work = Path.Combine(root, ".autopack"); progress = callback;
   }
-  public static string Hash(byte[] b) { using(var a=SHA256.Create()) return BitConverter.ToString(a.ComputeHash(b)).Replace("-", "").ToLowerInvariant(); }
-  public static string HashFile(string p) { using(var a=SHA256.Create()) using(var s=File.OpenRead(p)) return BitConverter.ToString(a.ComputeHash(s)).Replace("-", "").ToLowerInvariant(); }
+  public static string Hash(byte[] b) { using(var sha=SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(b)).Replace("-", "").ToLowerInvariant(); }
+  public static string HashFile(string p) { using(var sha=SHA256.Create()) using(var s=File.OpenRead(p)) return BitConverter.ToString(sha.ComputeHash(s)).Replace("-", "").ToLowerInvariant(); }
   /// <summary>
   /// Walks from the path up to the game root and refuses any existing file or folder that is a
   /// reparse point, so a junction or symlink cannot carry a write outside the root. It stops at the
@@ -94,7 +94,7 @@ internal sealed class Updater {
     NotRunning(); NoLinks(work); Directory.CreateDirectory(work);
     // The lock file is held without sharing for the whole update, so a second launcher fails here
     // instead of interleaving with this one.
-    using(var loc=new FileStream(Path.Combine(work,"update.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)) {
+    using(var lockFile=new FileStream(Path.Combine(work,"update.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None)) {
       // Recovery runs inside the lock, before any new work, so a crashed earlier install is undone
       // first.
       Recover(); var baseUrl=Base(endpoint); progress("Güncellemeler kontrol ediliyor…",0);
