@@ -25,9 +25,9 @@ internal sealed class LauncherForm : Form {
   private async Task Run(bool launch){
     if(busy)return;busy=true;start.Enabled=false;
     try { if(string.IsNullOrWhiteSpace(endpoint)) throw new IOException("Güncelleme adresi henüz hazırlanmadı.");
-      var update=new Updater(Application.StartupPath,ReportProgress);
+      var updater=new Updater(Application.StartupPath,ReportProgress);
       // The update runs off the UI thread, and progress comes back through BeginInvoke.
-      var version=await Task.Run(()=>update.Update(endpoint));
+      var version=await Task.Run(()=>updater.Update(endpoint));
       status.Text="Hazır · "+version;
       if(launch){
         var executable=Path.Combine(Application.StartupPath,"Metin2Release.exe");
