@@ -51,11 +51,11 @@ internal static class Program
         }
     }
 
-    static string Value(string[] a, string key)
+    static string Value(string[] args, string key)
     {
-        var i = Array.IndexOf(a, key);
+        var i = Array.IndexOf(args, key);
         // A key given as the last argument has no value and counts as absent.
-        if (i < 0 || i + 1 >= a.Length) return null;
-        return a[i + 1];
+        if (i < 0 || i + 1 >= args.Length) return null;
+        return args[i + 1];
     }
 }
