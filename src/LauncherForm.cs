@@ -37,7 +37,7 @@ internal sealed class LauncherForm : Form {
         busy=false; Close();
       }
     } catch(Exception ex){ status.Text="Güncelleme tamamlanamadı.";
-      MessageBox.Show(this,ex.Message,"Metin2",MessageBoxButtons.OK,MessageBoxIcon.Asterisk);
+      MessageBox.Show(this,ex.Message,"Metin2",MessageBoxButtons.OK,MessageBoxIcon.Information);
     } finally { busy=false; start.Enabled=true; }
   }
   /// <summary>
